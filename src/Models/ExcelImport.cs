@@ -88,4 +88,18 @@ namespace KioskOperatorsTransactionManagement.Models
             ? string.Empty
             : new DateTime(Year, Month, 1).ToString("MMMM yyyy");
     }
+
+    /// <summary>
+    /// What an import wrote: the count of transactions and the ledger's balances around them.
+    /// </summary>
+    public class ExcelImportResult
+    {
+        public int LedgerPeriodId { get; set; }
+        public int ImportedTransactions { get; set; }
+        public decimal OpeningBalance { get; set; }
+        public decimal ClosingBalance { get; set; }
+        public int WarningCount { get; set; }
+        public string FileName { get; set; } = string.Empty;
+        public string WorksheetName { get; set; } = string.Empty;
+    }
 }

@@ -25,4 +25,10 @@ namespace KioskOperatorsTransactionManagement.Models
         public DateTime CreatedAt { get; set; } = DateTime.Now;
         public DateTime? UpdatedAt { get; set; }
     }
+
+    public enum ReconciliationScope
+    {
+        Daily,
+        Monthly
+    }
 }

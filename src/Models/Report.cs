@@ -62,4 +62,11 @@ namespace KioskOperatorsTransactionManagement.Models
             return new FileInfo(filePath).Length > 0;
         }
     }
+
+    public enum ReportScope
+    {
+        Monthly,
+        Daily,
+        DateRange
+    }
 }

@@ -51,4 +51,10 @@ namespace KioskOperatorsTransactionManagement.Models
             ? FromDate.ToString("dd MMMM yyyy")
             : new DateTime(Year, Month, 1).ToString("MMMM yyyy");
     }
+
+    public enum TransactionSummaryScope
+    {
+        Monthly,
+        Daily
+    }
 }

@@ -45,3 +45,11 @@ public partial class ActivitySelectionWindow : Window
         Close();
     }
 }
+
+public enum TransactionActivitySelection
+{
+    None,
+    Banking,
+    NonBanking,
+    CashExpenditure
+}

@@ -132,7 +132,8 @@ public partial class NonBankingTransactionEntryWindow : UserControl, IWorkspaceV
                 CustomerNameTextBox.Text,
                 ServiceDescriptionTextBox.Text,
                 amount,
-                ReferenceTextBox.Text);
+                ReferenceTextBox.Text,
+                string.Empty);
 
             // Shown from the returned receipt, not from the text boxes, which are cleared right
             // after.

@@ -208,7 +208,7 @@ public partial class TransactionRegisterWindow : UserControl, IWorkspaceView
                 await _transactionService
                     .GetTransactionsForPeriodAsync(
                         ledgerPeriodId,
-                        includeDeleted: false);
+                        includeVoided: false);
 
             _allNonBankingEntries =
                 await _cashWalletService

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace KioskOperatorsTransactionManagement;
+
+public partial class App : Application
+{
+}
