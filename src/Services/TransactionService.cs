@@ -449,8 +449,10 @@ public class TransactionService
                 transaction,
                 transaction.TransactionMode?.Code ?? string.Empty);
 
-            // Runs after IsDeleted is set, so the query inside skips this row and later entries
-            // close the gap.
+            // Saved first (inside the database transaction) so the query inside skips this row and
+            // later entries close the gap.
+            await db.SaveChangesAsync();
+
             await RecalculateLedgerInternalAsync(
                 db,
                 transaction.LedgerPeriodId);

@@ -235,7 +235,7 @@ public partial class NonBankingTransactionEntryWindow : UserControl, IWorkspaceV
     /// Strips the rupee sign and every comma, then tries invariant culture before the current one.
     /// Example: "₹1,250.50" becomes "1250.50" and parses as 1250.50. Blank text fails the parse.
     /// </summary>
-    private static bool TryParseMoney(string? text, out decimal value)
+    internal static bool TryParseMoney(string? text, out decimal value)
     {
         string normalized = (text ?? string.Empty)
             .Trim()
