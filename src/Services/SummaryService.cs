@@ -202,7 +202,7 @@ public class SummaryService
     /// The transactions passed in must already be in replay order, because the running balance is
     /// computed in list order.
     /// </summary>
-    private TransactionSummary BuildSummary(
+    internal TransactionSummary BuildSummary(
         int ledgerPeriodId,
         int year,
         int month,
