@@ -46,6 +46,8 @@ public class LedgerJobsTests : LedgerTestBase
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(
             () => ledgers.UpdateOpeningBalanceAsync(period.Id, 900m));
         Assert.Contains("transactions already exist", refused.Message);
+        await Assert.ThrowsAsync<InvalidOperationException>(
+            () => new CashWalletService().UpdateOpeningCashInHandAsync(period.Id, 600m));
     }
 
     [Fact]
