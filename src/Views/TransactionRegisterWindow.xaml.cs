@@ -261,7 +261,7 @@ public partial class TransactionRegisterWindow : UserControl, IWorkspaceView
 
     private async Task UpdateSummariesAsync()
     {
-        // The service is asked for rows with includeDeleted set to false, and this filter applies
+        // The service is asked for rows with includeVoided set to false, and this filter applies
         // the same rule again to the loaded list, so voided rows never count toward the totals.
         var activeTransactions =
             _allTransactions
