@@ -93,9 +93,20 @@ public partial class MainWindow : Window
         // Order matters: migrations and master modes must exist before the ledger is restored, and
         // the session must be set before the display and daily prompt read it.
         await CheckDatabaseAsync();
-        await RestoreSingleWorkingLedgerAsync();
-        await UpdateLedgerDisplayAsync();
-        await PromptForTodayOpeningCashIfRequiredAsync();
+
+        // CheckDatabaseAsync shows its own error; a database that still fails here keeps that
+        // error state instead of ending the application.
+        try
+        {
+            await RestoreSingleWorkingLedgerAsync();
+            await UpdateLedgerDisplayAsync();
+            await PromptForTodayOpeningCashIfRequiredAsync();
+        }
+        catch (Exception ex)
+        {
+            DatabaseStatusTextBlock.Text = "Database: Error";
+            StatusTextBlock.Text = "Database error: " + ex.Message;
+        }
     }
 
     private async Task CheckDatabaseAsync()
@@ -384,8 +395,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Any exception from the awaited refreshes here escapes an async void handler;
-    /// UpdateLedgerDisplayAsync catches its own, UpdateDailyCashOpeningButtonAsync does not.
+    /// UpdateLedgerDisplayAsync catches its own errors; UpdateDailyCashOpeningButtonAsync does not,
+    /// so its error is caught here rather than escaping this async void handler.
     /// </summary>
     private async void WorkspaceView_BackRequested(object? sender, EventArgs e)
 {
@@ -400,8 +411,16 @@ public partial class MainWindow : Window
 
     await UpdateLedgerDisplayAsync();
     // The ledger display may have enabled the daily-opening button; this refresh then sets its
-    // text and may re-enable it for the current month.
-    await UpdateDailyCashOpeningButtonAsync();
+    // text and keeps it enabled only for the current month.
+    try
+    {
+        await UpdateDailyCashOpeningButtonAsync();
+    }
+    catch (Exception ex)
+    {
+        DatabaseStatusTextBlock.Text = "Database: Error";
+        StatusTextBlock.Text = "Database error: " + ex.Message;
+    }
 }
 
     public async void NavigateToTransactionEntry()
@@ -551,7 +570,8 @@ public partial class MainWindow : Window
         var opening = await _cashWalletService.GetDailyOpeningAsync(
             AppSession.CurrentLedgerPeriodId.Value, today);
 
-        DailyCashOpeningButton.IsEnabled = true;
+        // The button stays gated by transaction entry, so a closed ledger keeps it disabled.
+        DailyCashOpeningButton.IsEnabled = EnterTransactionButton.IsEnabled;
         // A null opening means today's amount is still missing; otherwise it is shown with two
         // decimals, e.g. 1500 as ₹1,500.00.
         DailyCashOpeningValueTextBlock.Text = opening is null
@@ -563,7 +583,16 @@ public partial class MainWindow : Window
     {
         await CheckDatabaseAsync();
         await UpdateLedgerDisplayAsync();
-        await UpdateDailyCashOpeningButtonAsync();
+
+        try
+        {
+            await UpdateDailyCashOpeningButtonAsync();
+        }
+        catch (Exception ex)
+        {
+            DatabaseStatusTextBlock.Text = "Database: Error";
+            StatusTextBlock.Text = "Database error: " + ex.Message;
+        }
     }
 
     /// <summary>

@@ -52,13 +52,13 @@ namespace KioskOperatorsTransactionManagement.Models
         public int ErrorRows => Rows.Count(x => !x.IsValid);
         public int WarningRows => Rows.Count(x => x.HasWarning);
         /// <summary>
-        /// Only valid rows count. Comparing two nulls counts as equal, so a row missing both values
-        /// on each side is not a mismatch.
+        /// Only valid rows count, and a blank Excel balance is not compared, so a row whose balance
+        /// columns are empty is not a mismatch.
         /// </summary>
         public int BalanceMismatchCount => Rows.Count(x =>
             x.IsValid
-            && (x.ExcelBalanceBefore != x.CalculatedBalanceBefore
-                || x.ExcelBalanceAfter != x.CalculatedBalanceAfter));
+            && (x.ExcelBalanceBefore.HasValue && x.ExcelBalanceBefore != x.CalculatedBalanceBefore
+                || x.ExcelBalanceAfter.HasValue && x.ExcelBalanceAfter != x.CalculatedBalanceAfter));
         /// <summary>
         /// Counts journal numbers that repeat, ignoring case, rather than the rows that carry them.
         /// Three rows sharing one number add 1.

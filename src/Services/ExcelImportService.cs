@@ -1015,16 +1015,15 @@ public class ExcelImportService
 
         if (preview.BalanceMismatchCount > 0)
         {
-            // A missing Excel balance compares as null, which differs from the calculated value.
-            // This lookup can therefore pick a row where a balance column is simply blank, while
-            // the counted mismatches come from BalanceMismatchCount.
+            // A blank Excel balance is not compared, as in the row warnings, so the first
+            // mismatch named here is a row whose stated balance really differs.
             var firstBalanceMismatch = preview
                 .Rows
                 .Where(x =>
                     x.IsValid &&
                     (
-                        x.ExcelBalanceBefore != x.CalculatedBalanceBefore ||
-                        x.ExcelBalanceAfter != x.CalculatedBalanceAfter))
+                        x.ExcelBalanceBefore.HasValue && x.ExcelBalanceBefore != x.CalculatedBalanceBefore ||
+                        x.ExcelBalanceAfter.HasValue && x.ExcelBalanceAfter != x.CalculatedBalanceAfter))
                 .OrderBy(x => x.SourceRowNumber)
                 .FirstOrDefault();
 

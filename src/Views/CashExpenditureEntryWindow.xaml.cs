@@ -77,7 +77,12 @@ public partial class CashExpenditureEntryWindow : UserControl, IWorkspaceView
             return;
         }
 
-        if (!await EnsureDailyOpeningAsync(expenditureDate))
+        // Disabled while the opening check is awaited, so a second click cannot save twice.
+        SaveButton.IsEnabled = false;
+        bool hasOpening = await EnsureDailyOpeningAsync(expenditureDate);
+        SaveButton.IsEnabled = true;
+
+        if (!hasOpening)
         {
             return;
         }
@@ -178,15 +183,29 @@ public partial class CashExpenditureEntryWindow : UserControl, IWorkspaceView
     private async Task RefreshTodaySummaryAsync()
     {
         DateTime today = DateTime.Today;
-        var todayExpenditures = (await _cashWalletService.GetCashExpendituresAsync(
-                AppSession.CurrentLedgerPeriodId!.Value))
-            .Where(x => x.ReceiptDate.Date == today)
-            .ToList();
 
-        TodayExpenditureTextBlock.Text = $"₹{todayExpenditures.Sum(x => x.Amount):N2}";
-        TodayEntryCountTextBlock.Text = todayExpenditures.Count == 1
-            ? "1 expenditure today"
-            : $"{todayExpenditures.Count:N0} expenditures today";
+        // As in the non-banking view, a failed refresh is shown here and never reported as a
+        // failed save.
+        try
+        {
+            var todayExpenditures = (await _cashWalletService.GetCashExpendituresAsync(
+                    AppSession.CurrentLedgerPeriodId!.Value))
+                .Where(x => x.ReceiptDate.Date == today)
+                .ToList();
+
+            TodayExpenditureTextBlock.Text = $"₹{todayExpenditures.Sum(x => x.Amount):N2}";
+            TodayEntryCountTextBlock.Text = todayExpenditures.Count == 1
+                ? "1 expenditure today"
+                : $"{todayExpenditures.Count:N0} expenditures today";
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(
+                ex.Message,
+                "Today's Summary Error",
+                MessageBoxButton.OK,
+                MessageBoxImage.Error);
+        }
     }
 
     private void CloseButton_Click(object sender, RoutedEventArgs e)

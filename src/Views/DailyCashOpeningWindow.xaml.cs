@@ -60,7 +60,22 @@ namespace KioskOperatorsTransactionManagement.Views
                 return;
             }
 
-            var existing = await _cashWalletService.GetDailyOpeningAsync(_ledgerPeriodId.Value, _businessDate);
+            CashWalletDailyOpening? existing;
+
+            // A failed lookup is shown as the save path shows its errors; the box stays empty.
+            try
+            {
+                existing = await _cashWalletService.GetDailyOpeningAsync(_ledgerPeriodId.Value, _businessDate);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    ex.Message,
+                    "Daily Opening Cash",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+                return;
+            }
 
             if (existing != null)
             {
@@ -141,25 +156,24 @@ namespace KioskOperatorsTransactionManagement.Views
             string text,
             out decimal value)
         {
-            // Rupee signs and commas are removed first, so text shown with N2 such as "1,234.50"
-            // parses as 1234.50.
+            // Rupee signs are removed first; group separators stay for the parse, so text shown
+            // with N2 such as "1,234.50" parses as 1234.50.
             var cleaned = (text ?? string.Empty)
                 .Trim()
-                .Replace("₹", string.Empty)
-                .Replace(",", string.Empty);
+                .Replace("₹", string.Empty);
 
-            // The invariant culture is tried first, so after comma removal "12.50" is read as
-            // twelve and a half whatever the current culture is.
+            // The current culture is tried first, so the amount the window displayed with N2 is
+            // read back in the same culture; the invariant culture is the fallback.
             return decimal.TryParse(
                        cleaned,
                        NumberStyles.Number,
-                       CultureInfo.InvariantCulture,
+                       CultureInfo.CurrentCulture,
                        out value)
 
                 || decimal.TryParse(
                        cleaned,
                        NumberStyles.Number,
-                       CultureInfo.CurrentCulture,
+                       CultureInfo.InvariantCulture,
                        out value);
         }
 

@@ -446,8 +446,7 @@ namespace KioskOperatorsTransactionManagement.Views
         }
 
         /// <summary>
-        /// Unlike the opening-cash parser, the current culture is tried first and no currency sign
-        /// or separators are removed, so "₹100" fails to parse.
+        /// Unlike the opening-cash parser, no currency sign is removed, so "₹100" fails to parse.
         /// </summary>
         private static bool TryParseMoney(
             string text,

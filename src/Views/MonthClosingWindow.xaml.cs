@@ -223,8 +223,10 @@ public partial class MonthClosingWindow : System.Windows.Controls.UserControl, I
 
         try
         {
-            // Both buttons stay disabled while the export runs, so a second click cannot start an
+            // The earlier export result is dropped and both buttons stay disabled while the export
+            // runs, so neither a second click nor the confirmation controls can start an
             // overlapping export or a delete.
+            _exportedFiles = null;
             GenerateExportsButton.IsEnabled = false;
             PermanentDeleteButton.IsEnabled = false;
             StatusTextBlock.Text = "Generating and verifying the mandatory monthly Excel and PDF files...";

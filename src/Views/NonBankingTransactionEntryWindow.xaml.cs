@@ -91,7 +91,13 @@ public partial class NonBankingTransactionEntryWindow : UserControl, IWorkspaceV
             return;
         }
 
-        if (!await EnsureDailyOpeningAsync(serviceDate))
+        // Disabled while the opening check is awaited, so a second click cannot pass validation
+        // and save the same receipt again.
+        SaveButton.IsEnabled = false;
+        bool hasOpening = await EnsureDailyOpeningAsync(serviceDate);
+        SaveButton.IsEnabled = true;
+
+        if (!hasOpening)
         {
             return;
         }
@@ -220,37 +226,50 @@ public partial class NonBankingTransactionEntryWindow : UserControl, IWorkspaceV
         }
 
         DateTime today = DateTime.Today;
-        var todayReceipts = (await _cashWalletService.GetServiceReceiptsAsync(
-                AppSession.CurrentLedgerPeriodId.Value))
-            .Where(x => x.ReceiptDate.Date == today)
-            .ToList();
 
-        TodayServiceCashTextBlock.Text = $"₹{todayReceipts.Sum(x => x.Amount):N2}";
-        TodayEntryCountTextBlock.Text = todayReceipts.Count == 1
-            ? "1 transaction today"
-            : $"{todayReceipts.Count:N0} transactions today";
+        // Errors stop here, so a failed refresh neither ends the application on load nor reports
+        // a receipt that was saved as unsaved.
+        try
+        {
+            var todayReceipts = (await _cashWalletService.GetServiceReceiptsAsync(
+                    AppSession.CurrentLedgerPeriodId.Value))
+                .Where(x => x.ReceiptDate.Date == today)
+                .ToList();
+
+            TodayServiceCashTextBlock.Text = $"₹{todayReceipts.Sum(x => x.Amount):N2}";
+            TodayEntryCountTextBlock.Text = todayReceipts.Count == 1
+                ? "1 transaction today"
+                : $"{todayReceipts.Count:N0} transactions today";
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(
+                ex.Message,
+                "Today's Summary Error",
+                MessageBoxButton.OK,
+                MessageBoxImage.Error);
+        }
     }
 
     /// <summary>
-    /// Strips the rupee sign and every comma, then tries invariant culture before the current one.
-    /// Example: "₹1,250.50" becomes "1250.50" and parses as 1250.50. Blank text fails the parse.
+    /// Strips the rupee sign, then tries the current culture before the invariant one.
+    /// Example: "₹1,250.50" becomes "1,250.50" and parses as 1250.50. Blank text fails the parse.
     /// </summary>
     internal static bool TryParseMoney(string? text, out decimal value)
     {
         string normalized = (text ?? string.Empty)
             .Trim()
-            .Replace("₹", string.Empty)
-            .Replace(",", string.Empty);
+            .Replace("₹", string.Empty);
 
         return decimal.TryParse(
                    normalized,
                    NumberStyles.Number,
-                   CultureInfo.InvariantCulture,
+                   CultureInfo.CurrentCulture,
                    out value)
                || decimal.TryParse(
                    normalized,
                    NumberStyles.Number,
-                   CultureInfo.CurrentCulture,
+                   CultureInfo.InvariantCulture,
                    out value);
     }
 

@@ -115,8 +115,7 @@ public partial class OpenLedgerPeriodWindow : Window
 
         string normalized = (text ?? string.Empty)
             .Trim()
-            .Replace("₹", string.Empty)
-            .Replace(",", string.Empty);
+            .Replace("₹", string.Empty);
 
         if (string.IsNullOrWhiteSpace(normalized))
         {
@@ -126,12 +125,12 @@ public partial class OpenLedgerPeriodWindow : Window
         return (decimal.TryParse(
                     normalized,
                     NumberStyles.Number,
-                    CultureInfo.InvariantCulture,
+                    CultureInfo.CurrentCulture,
                     out amount) ||
                 decimal.TryParse(
                     normalized,
                     NumberStyles.Number,
-                    CultureInfo.CurrentCulture,
+                    CultureInfo.InvariantCulture,
                     out amount)) &&
                amount >= 0;
     }
@@ -395,12 +394,15 @@ public partial class OpenLedgerPeriodWindow : Window
             {
                 await _cashWalletService.CreatePeriodAsync(period.Id, openingCashInHand);
                 // Today's opening is recorded from the month's opening cash-in-hand only when the
-                // wallet is first created, so receipts for today need no separate daily opening
-                // entry.
-                await _cashWalletService.SetDailyOpeningAsync(
-                    period.Id,
-                    DateTime.Today,
-                    openingCashInHand);
+                // wallet is first created for the current month, so receipts for today need no
+                // separate daily opening entry; an earlier month has no today.
+                if (selectedMonth == currentMonth)
+                {
+                    await _cashWalletService.SetDailyOpeningAsync(
+                        period.Id,
+                        DateTime.Today,
+                        openingCashInHand);
+                }
             }
             else if (openingCashInHand != existingWalletPeriod.OpeningCashInHand)
             {

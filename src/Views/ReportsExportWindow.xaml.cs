@@ -253,7 +253,11 @@ namespace KioskOperatorsTransactionManagement.Views
                     // category; TryGetSuggestedBaseName relies on this to detect a missing
                     // preview.
                     _currentNonBankingReport = null;
-                    _currentReport = await _reportExportService.GetReportDataAsync(AppSession.CurrentLedgerPeriodId.Value, GetScope(), fromDate, toDate);
+                    var report = await _reportExportService.GetReportDataAsync(AppSession.CurrentLedgerPeriodId.Value, GetScope(), fromDate, toDate);
+                    // A result that arrives after the category changed is dropped, so it cannot
+                    // overwrite the other category's preview and cache.
+                    if (!IsBankingReport) return;
+                    _currentReport = report;
 
                     PreviewLabel1TextBlock.Text = "Opening KO Cash Holding Balance";
                     PreviewLabel2TextBlock.Text = "Closing KO Cash Holding Balance";
@@ -273,7 +277,9 @@ namespace KioskOperatorsTransactionManagement.Views
                 }
 
                 _currentReport = null;
-                _currentNonBankingReport = await _nonBankingReportExportService.GetReportDataAsync(AppSession.CurrentLedgerPeriodId.Value, GetScope(), fromDate, toDate);
+                var nonBankingReport = await _nonBankingReportExportService.GetReportDataAsync(AppSession.CurrentLedgerPeriodId.Value, GetScope(), fromDate, toDate);
+                if (IsBankingReport) return;
+                _currentNonBankingReport = nonBankingReport;
 
                 // The same six preview slots are reused for both categories, so each branch
                 // rewrites all six labels as well as the values.

@@ -187,8 +187,13 @@ namespace KioskOperatorsTransactionManagement.Views
                 // to NOT CHECKED.
                 UpdateReconciliationPreview();
 
-                StatusTextBlock.Text =
-                    "Summary, reconciliation and history refreshed successfully.";
+                // A failed summary load leaves no summary and its own failure status, which is
+                // kept.
+                if (_currentSummary != null)
+                {
+                    StatusTextBlock.Text =
+                        "Summary, reconciliation and history refreshed successfully.";
+                }
             }
             catch (Exception ex)
             {
@@ -608,9 +613,9 @@ namespace KioskOperatorsTransactionManagement.Views
         }
 
         /// <summary>
-        /// Removes the rupee sign and commas, then tries the current culture and falls back to the
-        /// invariant culture. For example, "₹1,250.50" becomes "1250.50", which gives 1250.50. An
-        /// empty or blank entry returns false.
+        /// Removes the rupee sign, then tries the current culture and falls back to the invariant
+        /// culture. For example, "₹1,250.50" becomes "1,250.50", which gives 1250.50. An empty or
+        /// blank entry returns false.
         /// </summary>
         private static bool TryParseMoney(
             string text,
@@ -618,7 +623,6 @@ namespace KioskOperatorsTransactionManagement.Views
         {
             string cleaned = text
                 .Replace("₹", string.Empty)
-                .Replace(",", string.Empty)
                 .Trim();
 
             if (decimal.TryParse(

@@ -786,6 +786,12 @@ public partial class TransactionEntryWindow : UserControl, IWorkspaceView
     {
         try
         {
+            // Disabled from the first check to block a second click during the awaited lookups
+            // and the save. The finally block turns it back on after every path, including the
+            // early returns below.
+            SaveTransactionButton.IsEnabled =
+                false;
+
             if (AppSession.CurrentLedgerPeriodId == null)
             {
                 MessageBox.Show(
@@ -970,11 +976,6 @@ public partial class TransactionEntryWindow : UserControl, IWorkspaceView
                     }
                 }
             }
-
-            // Disabled during the save to block a second click. The finally block turns it back on
-            // after every path, including the early returns above.
-            SaveTransactionButton.IsEnabled =
-                false;
 
             StatusTextBlock.Text =
                 "Saving transaction...";
