@@ -230,7 +230,7 @@ public class ExcelImportService
 
         // The opening-balance comparison is skipped when the workbook's opening
         // balance could not be located or read; that error is already reported.
-        var wrongPeriodMode = !preview.GeneralErrors.Any(x =>
+        var openingBalanceWasRead = !preview.GeneralErrors.Any(x =>
             x.Contains("opening balance", StringComparison.OrdinalIgnoreCase));
 
         /*
@@ -243,7 +243,7 @@ public class ExcelImportService
          * silently carrying every imported transaction forward from
          * an incorrect base balance.
          */
-        if (wrongPeriodMode &&
+        if (openingBalanceWasRead &&
             ledgerPeriod.OpeningBalance != preview.OpeningBalance)
         {
             errors.Add(
@@ -1681,8 +1681,7 @@ public class ExcelImportService
         {
             try
             {
-                var converted = DateTime.FromOADate(oaValue);
-                return converted.Date;
+                return DateTime.FromOADate(oaValue).Date;
             }
             catch
             {

@@ -179,7 +179,7 @@ public partial class OpenLedgerPeriodWindow : Window
             CashWalletPeriod? cashWalletPeriod =
                 await _cashWalletService.GetPeriodAsync(existingPeriod.Id);
 
-            bool cashWalletHasServiceReceipts = await _cashWalletService.HasWalletActivityAsync(
+            bool cashWalletHasActivity = await _cashWalletService.HasWalletActivityAsync(
                 existingPeriod.Id);
 
             OpeningCashInHandTextBox.Text =
@@ -191,7 +191,7 @@ public partial class OpenLedgerPeriodWindow : Window
             // or the period is closed; banking transactions alone do not lock it.
             OpeningCashInHandTextBox.IsReadOnly =
                 cashWalletPeriod != null &&
-                (cashWalletHasServiceReceipts || existingPeriod.IsClosed);
+                (cashWalletHasActivity || existingPeriod.IsClosed);
 
             OpeningBalanceTextBox.Text =
                 existingPeriod.OpeningBalance.ToString("N2", CultureInfo.CurrentCulture);

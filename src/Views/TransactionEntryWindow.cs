@@ -204,8 +204,8 @@ public partial class TransactionEntryWindow : UserControl, IWorkspaceView
     {
         var today = DateTime.Today;
 
-        if (today.Year.Equals(AppSession.CurrentYear) &&
-            today.Month.Equals(AppSession.CurrentMonth))
+        if (today.Year == AppSession.CurrentYear &&
+            today.Month == AppSession.CurrentMonth)
         {
             TransactionDatePicker.SelectedDate = today;
             return;
@@ -285,7 +285,7 @@ public partial class TransactionEntryWindow : UserControl, IWorkspaceView
 
         // Runs after the finally block so that _isLoading is already false and the display refresh
         // is not skipped.
-        RecalculateBalance();
+        RefreshBalanceDisplay();
 
         CustomerNameTextBox.Focus();
     }
@@ -299,13 +299,13 @@ public partial class TransactionEntryWindow : UserControl, IWorkspaceView
             return;
         }
 
-        // Must run before RecalculateBalance. Otherwise RecalculateBalance would see
+        // Must run before RefreshBalanceDisplay. Otherwise RefreshBalanceDisplay would see
         // _showingLastSavedResult still true and keep showing the old saved values.
         BeginNextTransactionIfNeeded();
 
         UpdateCashEffectDescription();
 
-        RecalculateBalance();
+        RefreshBalanceDisplay();
     }
 
     private void TransactionModeComboBox_GotKeyboardFocus(
@@ -337,7 +337,7 @@ public partial class TransactionEntryWindow : UserControl, IWorkspaceView
 
         UpdateCashEffectDescription();
 
-        RecalculateBalance();
+        RefreshBalanceDisplay();
     }
 
     /// <summary>
@@ -423,7 +423,7 @@ public partial class TransactionEntryWindow : UserControl, IWorkspaceView
         // result is rolled forward first.
         BeginNextTransactionIfNeeded();
 
-        RecalculateBalance();
+        RefreshBalanceDisplay();
     }
 
     private void UpdateCashEffectDescription()
@@ -697,7 +697,7 @@ public partial class TransactionEntryWindow : UserControl, IWorkspaceView
     /// Balance After is never computed here. It only appears from a saved row, so this method only
     /// refreshes Balance Before and, when no saved result is shown, the placeholder.
     /// </summary>
-    private void RecalculateBalance()
+    private void RefreshBalanceDisplay()
     {
         BalanceBeforeDisplayTextBlock.Text =
             $"₹{_balanceBefore:N2}";
