@@ -293,7 +293,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void SummaryReconciliationButton_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void SummaryReconciliationButton_Click(object sender, RoutedEventArgs e)
     {
         if (!EnsureLedgerSelected())
             return;
@@ -313,7 +313,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void ReportsExportButton_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void ReportsExportButton_Click(object sender, RoutedEventArgs e)
 {
     if (!EnsureLedgerSelected())
         return;
@@ -333,7 +333,7 @@ public partial class MainWindow : Window
     }
 }
 
-    private void MonthClosingButton_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void MonthClosingButton_Click(object sender, RoutedEventArgs e)
     {
         if (!EnsureLedgerSelected())
             return;

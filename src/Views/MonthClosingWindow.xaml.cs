@@ -12,7 +12,7 @@ using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 
 namespace KioskOperatorsTransactionManagement.Views;
 
-public partial class MonthClosingWindow : System.Windows.Controls.UserControl, IWorkspaceView
+public partial class MonthClosingWindow : UserControl, IWorkspaceView
 {
     public event EventHandler? BackRequested;
 
@@ -49,7 +49,7 @@ public partial class MonthClosingWindow : System.Windows.Controls.UserControl, I
         // operator back without querying the service.
         if (!AppSession.HasOpenLedger || !AppSession.CurrentLedgerPeriodId.HasValue)
         {
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 "Please open or select the month to close first.",
                 "Ledger Required",
                 MessageBoxButton.OK,
@@ -64,7 +64,7 @@ public partial class MonthClosingWindow : System.Windows.Controls.UserControl, I
         await RefreshClosingStateAsync();
     }
 
-    private async System.Threading.Tasks.Task RefreshClosingStateAsync()
+    private async Task RefreshClosingStateAsync()
     {
         try
         {
@@ -77,8 +77,7 @@ public partial class MonthClosingWindow : System.Windows.Controls.UserControl, I
 
             StatusTextBlock.Text = "Checking month-closing requirements...";
 
-            var state = await _monthClosingService.GetClosingStateAsync(AppSession.CurrentLedgerPeriodId.Value);
-            _closingState = state;
+            _closingState = await _monthClosingService.GetClosingStateAsync(AppSession.CurrentLedgerPeriodId.Value);
 
             PeriodTextBlock.Text = _closingState.PeriodName;
             TransactionCountTextBlock.Text = _closingState.Summary.TotalTransactions.ToString("N0");
@@ -169,7 +168,7 @@ public partial class MonthClosingWindow : System.Windows.Controls.UserControl, I
 
         if (!_closingState.ReconciliationMatchesCurrentBalance)
         {
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 "Complete a current MONTHLY cash reconciliation first. The saved difference must be ₹0.00 and its system/physical cash must match the current monthly closing balance.",
                 "Reconciliation Required",
                 MessageBoxButton.OK,
@@ -193,7 +192,7 @@ public partial class MonthClosingWindow : System.Windows.Controls.UserControl, I
 
         // Cancelling either dialog leaves _exportedFiles unchanged and exits before any file is
         // written.
-        if (excelDialog.ShowDialog(System.Windows.Window.GetWindow(this)) != true)
+        if (excelDialog.ShowDialog(Window.GetWindow(this)) != true)
         {
             StatusTextBlock.Text =
                 "Monthly closing export cancelled. No data has been deleted.";
@@ -213,7 +212,7 @@ public partial class MonthClosingWindow : System.Windows.Controls.UserControl, I
 
         // Both paths are chosen before anything is generated, so a cancelled PDF dialog means no
         // Excel file is produced either.
-        if (pdfDialog.ShowDialog(System.Windows.Window.GetWindow(this)) != true)
+        if (pdfDialog.ShowDialog(Window.GetWindow(this)) != true)
         {
             StatusTextBlock.Text =
                 "Monthly closing export cancelled. No report was generated and no data has been deleted.";
@@ -234,27 +233,25 @@ public partial class MonthClosingWindow : System.Windows.Controls.UserControl, I
             // The report range always covers the whole calendar month, whatever day it is now. For
             // example, February 2024 gives 01-02-2024 to 29-02-2024, since DaysInMonth accounts
             // for leap years.
-            var monthStartDate = new System.DateTime(
+            var monthStartDate = new DateTime(
                 _closingState.LedgerPeriod.Year,
                 _closingState.LedgerPeriod.Month,
                 1);
 
-            var monthEndDate = new System.DateTime(
+            var monthEndDate = new DateTime(
                 _closingState.LedgerPeriod.Year,
                 _closingState.LedgerPeriod.Month,
-                System.DateTime.DaysInMonth(
+                DateTime.DaysInMonth(
                     _closingState.LedgerPeriod.Year,
                     _closingState.LedgerPeriod.Month));
 
-            var exportedFiles = await _reportExportService.ExportBothToPathsAsync(
+            _exportedFiles = await _reportExportService.ExportBothToPathsAsync(
                 AppSession.CurrentLedgerPeriodId.Value,
                 ReportScope.Monthly,
                 monthStartDate,
                 monthEndDate,
                 excelDialog.FileName,
                 pdfDialog.FileName);
-
-            _exportedFiles = exportedFiles;
 
             // The service result is checked here as well. Deletion must never be offered unless
             // both report files are confirmed on disk.
@@ -275,7 +272,7 @@ public partial class MonthClosingWindow : System.Windows.Controls.UserControl, I
             StatusTextBlock.Text =
                 "Step 2 complete. Review the Excel/PDF files, tick the acknowledgement, type DELETE, then permanently close the month.";
 
-            var answer = System.Windows.MessageBox.Show(
+            var answer = MessageBox.Show(
                 $"Required monthly exports were generated and verified.\n\n" +
                 $"Excel:\n{_exportedFiles.ExcelFilePath}\n\n" +
                 $"PDF:\n{_exportedFiles.PdfFilePath}\n\n" +
@@ -354,7 +351,7 @@ public partial class MonthClosingWindow : System.Windows.Controls.UserControl, I
             string.Equals(
                 DeleteConfirmationTextBox.Text.Trim(),
                 "DELETE",
-                System.StringComparison.Ordinal);
+                StringComparison.Ordinal);
 
         // This is the single gate for permanent deletion. All four conditions must hold: a
         // balanced reconciliation matching the current balance, both exports present, the
@@ -387,7 +384,7 @@ public partial class MonthClosingWindow : System.Windows.Controls.UserControl, I
               $"month-end ({_closingState.MonthEndDate:dd-MM-yyyy}). " +
               "You have chosen to close and permanently delete it early.";
 
-        var finalConfirmation = System.Windows.MessageBox.Show(
+        var finalConfirmation = MessageBox.Show(
             $"FINAL PERMANENT DELETION CONFIRMATION\n\n" +
             $"Month: {_closingState.PeriodName}\n" +
             $"Transactions: {_closingState.Summary.TotalTransactions:N0}\n" +
@@ -430,7 +427,7 @@ public partial class MonthClosingWindow : System.Windows.Controls.UserControl, I
             // the session still points at this ledger and the catch below keeps the screen usable.
             AppSession.Clear();
 
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 $"Permanent deletion completed successfully.\n\n" +
                 $"Deleted ledger: {result.DeletedPeriodName}\n" +
                 $"Deleted transaction rows: {result.DeletedTransactionCount:N0}\n" +
@@ -471,7 +468,7 @@ public partial class MonthClosingWindow : System.Windows.Controls.UserControl, I
                 string.IsNullOrWhiteSpace(filePath) ||
                 !File.Exists(filePath))
             {
-                System.Windows.MessageBox.Show(
+                MessageBox.Show(
                     "The exported file could not be found.",
                     "File Not Found",
                     MessageBoxButton.OK,
@@ -491,7 +488,7 @@ public partial class MonthClosingWindow : System.Windows.Controls.UserControl, I
         }
         catch (Exception ex)
         {
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 "The report was exported successfully, but Windows could not open it.\n\n" +
                 ex.Message,
                 "Open Exported File",
@@ -508,7 +505,7 @@ public partial class MonthClosingWindow : System.Windows.Controls.UserControl, I
             // it is clicked.
             if (_exportedFiles == null)
             {
-                System.Windows.MessageBox.Show(
+                MessageBox.Show(
                     "Generate the required monthly Excel and PDF files first.",
                     "No Export Available",
                     MessageBoxButton.OK,
@@ -535,7 +532,7 @@ public partial class MonthClosingWindow : System.Windows.Controls.UserControl, I
 
             if (foldersToOpen.Count == 0)
             {
-                System.Windows.MessageBox.Show(
+                MessageBox.Show(
                     "The saved report locations could not be found.",
                     "Export Folder Not Found",
                     MessageBoxButton.OK,

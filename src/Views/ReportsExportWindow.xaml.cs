@@ -383,7 +383,7 @@ namespace KioskOperatorsTransactionManagement.Views
         /// </summary>
         private static SaveFileDialog CreateSaveDialog(string title, string defaultExtension, string filter, string suggestedFileName)
         {
-            var dialog = new SaveFileDialog
+            return new SaveFileDialog
             {
                 Title = title,
                 DefaultExt = defaultExtension,
@@ -392,7 +392,6 @@ namespace KioskOperatorsTransactionManagement.Views
                 FileName = suggestedFileName,
                 OverwritePrompt = true
             };
-            return dialog;
         }
 
         private async void ExportExcelButton_Click(object sender, RoutedEventArgs e)
