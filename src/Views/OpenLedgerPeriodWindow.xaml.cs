@@ -188,7 +188,8 @@ public partial class OpenLedgerPeriodWindow : Window
                     CultureInfo.CurrentCulture) ?? string.Empty;
 
             // Cash-in-hand is locked only when a wallet period exists and there is wallet activity
-            // or the period is closed; banking transactions alone do not lock it.
+            // (a deposit, withdrawal or wallet entry) or the period is closed; fund transfers and
+            // adjustments do not lock it.
             OpeningCashInHandTextBox.IsReadOnly =
                 cashWalletPeriod != null &&
                 (cashWalletHasActivity || existingPeriod.IsClosed);
